@@ -46,9 +46,9 @@ namespace JaldaLix.Launcher
                     case "play":
                         // When the game is not ready, the same button starts a normal update,
                         // which is how RETRY works after a failure. "check" below forces one.
-                        if (_ready) Play(); else Work = RunAsync(force: false);
+                        if (_ready) Play(); else Work = RunAsync(fullCheck: false);
                         break;
-                    case "check": Work = RunAsync(force: true); break;
+                    case "check": Work = RunAsync(fullCheck: true); break;
                     case "folder":
                         // Creating the folder first gives Explorer an existing path. The quotes
                         // keep a path with spaces as one argument.

@@ -346,7 +346,7 @@ namespace JaldaLix.Launcher {
     /// password box is emptied; the login name stays.
     /// </summary>
     void SignOut() {
-      _account.SignOut(persist: true);
+      _account.SignOut(forget: true);
       _discord = null;
       _discordNote = null;
       _authError = null;

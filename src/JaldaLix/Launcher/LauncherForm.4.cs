@@ -112,7 +112,7 @@ namespace JaldaLix.Launcher {
         private static readonly Rectangle RenameField = new Rectangle(48, 256, 240, 34);
         private static readonly Rectangle RenameSave = new Rectangle(48, 296, 116, 28);
         private static readonly Rectangle RenameCancel = new Rectangle(172, 296, 116, 28);
-        private static readonly (string, string)[] Pages = {
+        private static readonly (string Id, string Title)[] Pages = {
             ("home", "HOME"), ("pilot", Lang.T("PILOT")), ("rankings", "RANKINGS"),
             ("events", "EVENTS"), ("security", "SECURITY")
         };
@@ -124,7 +124,7 @@ namespace JaldaLix.Launcher {
         /// </summary>
         private static readonly Rectangle PlayButton = new Rectangle(762, 558, 210, 50);
         private static readonly Rectangle MoreRect = new Rectangle(700, 558, 50, 50);
-        private static readonly (string, string)[] MenuItems = {
+        private static readonly (string Id, string Title)[] MenuItems = {
             ("menu-check", "CHECK FILES"), ("menu-folder", "OPEN GAME FOLDER"), ("menu-signout", "SIGN OUT")
         };
         /// <summary>
