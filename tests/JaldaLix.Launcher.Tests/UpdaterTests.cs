@@ -1,0 +1,66 @@
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace JaldaLix.Launcher.Tests
+{
+    public class UpdaterTests
+    {
+        private static readonly CancellationToken None = CancellationToken.None;
+
+        /// <summary>Updates the game folder and gives the number of files it had to download.</summary>
+        private static async Task<int> Update(Site site)
+        {
+            int? queued = null;
+            var manifest = await site.Updater.FetchManifestAsync(None);
+            await site.Updater.UpdateGameAsync(manifest, p => { if (p.Stage == "download") queued ??= p.TotalFiles; }, None);
+            return queued.Value;
+        }
+
+        [Fact]
+        public async Task Game_folder_follows_the_manifest()
+        {
+            using var site = new Site(data =>
+            {
+                Directory.CreateDirectory(Path.Combine(data, "files", "maps"));
+                File.WriteAllText(Path.Combine(data, "files", "maps", "one.map"), "first map");
+                File.WriteAllBytes(Path.Combine(data, "files", "big.pak"), new byte[300 * 1024]);
+            });
+            var game = site.Updater.GameDirectory;
+            Assert.Equal(3, await Update(site));
+            Assert.Equal("first map", File.ReadAllText(Path.Combine(game, "maps", "one.map")));
+            Assert.Equal(300 * 1024, new FileInfo(Path.Combine(game, "big.pak")).Length);
+            Assert.Equal(0, await Update(site));
+
+            File.WriteAllText(Path.Combine(game, "maps", "one.map"), "other map");
+            File.WriteAllText(Path.Combine(game, "stray.txt"), "left over");
+            File.WriteAllText(Path.Combine(site.Files, "maps", "two.map"), "second map");
+            Assert.Equal(2, await Update(site));
+            Assert.Equal("first map", File.ReadAllText(Path.Combine(game, "maps", "one.map")));
+            Assert.Equal("second map", File.ReadAllText(Path.Combine(game, "maps", "two.map")));
+            Assert.False(File.Exists(Path.Combine(game, "stray.txt")));
+        }
+
+        [Fact]
+        public async Task Game_starts_with_the_session_and_server()
+        {
+            using var site = new Site();
+            Assert.Throws<UpdateException>(() => site.Updater.StartGame("{}"));
+            await Update(site);
+            using (var game = site.Updater.StartGame("{\"userId\":7}", "-lang de"))
+                Assert.True(game.WaitForExit(30000));
+            var launched = File.ReadAllText(Path.Combine(site.Updater.GameDirectory, "launched.txt"));
+            Assert.Contains("args: -lang de", launched);
+            Assert.Contains("session: {\"userId\":7}", launched);
+            Assert.Contains("\"server\": \"" + site.Config.Server + "\"", launched);
+        }
+
+        [Fact]
+        public void Only_loopback_may_use_plain_http()
+        {
+            Assert.Throws<UpdateException>(() => new Updater(new LauncherConfig { Server = "http://example.com" }, Path.GetTempPath()));
+            Assert.Equal("ABCDEF01", Updater.Normalize("ab:cd ef:01"));
+        }
+    }
+}

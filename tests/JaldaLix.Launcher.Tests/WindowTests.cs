@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace JaldaLix.Launcher.Tests
+{
+    public class WindowTests
+    {
+        /// <summary>Runs the launcher window as Program does, with the walk started once it shows.</summary>
+        private static void Run(Site site, Func<LauncherForm, Task> walk)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                var form = new LauncherForm(site.Updater) { ConfigServer = site.Config.Server };
+                form.Shown += async (_, _) =>
+                {
+                    try { await walk(form); }
+                    catch (Exception e) { error = e; form.Close(); }
+                };
+                Application.Run(form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the window did not close");
+            Assert.Null(error);
+        }
+
+        private static string[] Shots(string dir) =>
+            Directory.GetFiles(dir, "*.png").Select(Path.GetFileName).OrderBy(n => n).ToArray();
+
+        [Fact]
+        public void Tour_registers_signs_in_and_plays()
+        {
+            using var site = new Site();
+            var dir = Path.Combine(site.Root, "tour");
+            Run(site, form => form.TourAsync(dir));
+            Assert.Equal(new[] { "01-login.png", "02-register-mismatch.png", "03-register-filled.png", "04-registered.png",
+                "05-login-filled.png", "06-logged-in.png" }, Shots(dir));
+            var launched = Path.Combine(site.Updater.GameDirectory, "launched.txt");
+            for (int i = 0; i < 300 && !File.Exists(launched); i++) Thread.Sleep(100);
+            Assert.Contains("-screenshot", File.ReadAllText(launched));
+            Assert.Contains("\"sessionToken\"", File.ReadAllText(launched));
+        }
+
+        [Fact]
+        public async Task Pages_show_every_page_of_a_signed_in_pilot()
+        {
+            using var site = new Site();
+            Assert.Null(await site.Account.RegisterAsync("Lyra", "lyra-pass", 1, false, CancellationToken.None));
+            Environment.SetEnvironmentVariable("BRINONO_LOGIN", "Lyra\nlyra-pass");
+            var dir = Path.Combine(site.Root, "pages");
+            try { Run(site, form => form.PagesAsync(dir)); }
+            finally { Environment.SetEnvironmentVariable("BRINONO_LOGIN", null); }
+            Assert.Equal(new[] { "01-home.png", "02-pilot.png", "03-pilot-rename.png", "04-rankings.png", "05-events.png",
+                "06-security.png", "07-menu.png", "08-language.png" }, Shots(dir));
+        }
+    }
+}
