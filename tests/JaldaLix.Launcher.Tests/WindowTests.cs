@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -10,11 +11,23 @@ namespace JaldaLix.Launcher.Tests
 {
     public class WindowTests
     {
+        // Mono's WinForms hands awaited work back to the first thread that ran a window, so
+        // every window of these tests runs on that one thread.
+        private static readonly BlockingCollection<Action> Windows = new BlockingCollection<Action>();
+
+        static WindowTests()
+        {
+            var thread = new Thread(() => { foreach (var run in Windows.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
         /// <summary>Runs the launcher window as Program does, with the walk started once it shows.</summary>
         private static void Run(Site site, Func<LauncherForm, Task> walk)
         {
             Exception error = null;
-            var thread = new Thread(() =>
+            var closed = new ManualResetEventSlim();
+            Windows.Add(() =>
             {
                 var form = new LauncherForm(site.Updater) { ConfigServer = site.Config.Server };
                 form.Shown += async (_, _) =>
@@ -22,11 +35,10 @@ namespace JaldaLix.Launcher.Tests
                     try { await walk(form); }
                     catch (Exception e) { error = e; form.Close(); }
                 };
-                Application.Run(form);
+                try { Application.Run(form); }
+                finally { closed.Set(); }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the window did not close");
+            Assert.True(closed.Wait(TimeSpan.FromMinutes(3)), "the window did not close");
             Assert.Null(error);
         }
 
