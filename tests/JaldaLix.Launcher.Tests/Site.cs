@@ -23,7 +23,7 @@ namespace JaldaLix.Launcher.Tests
         public readonly Account Account;
         private readonly StubServer _server;
 
-        public Site(Action<string> seed = null)
+        public Site(Action<string> seed = null, bool gated = false)
         {
             Directory.CreateDirectory(Files);
             Directory.CreateDirectory(Launcher);
@@ -33,7 +33,7 @@ namespace JaldaLix.Launcher.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _server = new StubServer(port, Data, false);
+            _server = new StubServer(port, Data, gated);
             _server.Start();
             Config = new LauncherConfig { Server = "http://127.0.0.1:" + port };
             Updater = new Updater(Config, Launcher);

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -45,8 +48,12 @@ namespace JaldaLix.Launcher.Tests
         [Fact]
         public async Task Game_starts_with_the_session_and_server()
         {
-            using var site = new Site();
+            using var site = new Site(data => Json.WriteFile(Path.Combine(data, "news.json"),
+                new List<NewsItem> { new NewsItem { Title = "Server opens" } }));
             Assert.Throws<UpdateException>(() => site.Updater.StartGame("{}"));
+            var manifest = await site.Updater.FetchManifestAsync(None);
+            Assert.Equal("Server opens", manifest.News.Single().Title);
+            Assert.False(await site.Updater.UpdateSelfAsync(manifest, None));
             await Update(site);
             using (var game = site.Updater.StartGame("{\"userId\":7}", "-lang de"))
                 Assert.True(game.WaitForExit(30000));
@@ -54,6 +61,32 @@ namespace JaldaLix.Launcher.Tests
             Assert.Contains("args: -lang de", launched);
             Assert.Contains("session: {\"userId\":7}", launched);
             Assert.Contains("\"server\": \"" + site.Config.Server + "\"", launched);
+        }
+
+        [Fact]
+        public async Task Gated_files_open_once_Discord_is_linked()
+        {
+            using var site = new Site(gated: true);
+            await site.Account.RegisterAsync("Mira", "mira-pass", 2, false, None);
+            Assert.True((await site.Updater.FetchManifestAsync(None)).FilesRequireAuth);
+            await Assert.ThrowsAsync<UpdateException>(() => Update(site));
+            Assert.False((await site.Account.DiscordStatusAsync(None)).Member);
+
+            using (var browser = new HttpClient()) await browser.GetStringAsync(await site.Account.DiscordLinkUrlAsync(None));
+            Assert.True((await site.Account.DiscordStatusAsync(None)).Member);
+            Assert.Equal(1, await Update(site));
+        }
+
+        [Fact]
+        public async Task An_unreachable_server_is_told_in_plain_words()
+        {
+            using var site = new Site();
+            using var away = new Updater(new LauncherConfig { Server = "http://127.0.0.1:1" }, site.Launcher);
+            var account = new Account(away);
+            Assert.Equal(Lang.T("The server is not reachable right now."), await account.LoginAsync("Nova", "secret-one", false, None));
+            Assert.False(account.LoggedIn);
+            Assert.Null(await account.EventsAsync(None));
+            await Assert.ThrowsAsync<HttpRequestException>(() => away.FetchManifestAsync(None));
         }
 
         [Fact]
