@@ -4,7 +4,7 @@
 set -o pipefail
 cd "$(dirname "$0")/.."
 dotnet build JaldaLix.slnx -c Release || { echo "0 passed, 1 failed"; exit 1; }
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe)
+runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe)
 run=(mono "$runner" tests/JaldaLix.Launcher.Tests/bin/Release/net48/JaldaLix.Launcher.Tests.dll -noshadow "$@")
 [ -z "$DISPLAY" ] && run=(xvfb-run -a "${run[@]}")
 "${run[@]}" | tee /tmp/jaldalix-tests.log
