@@ -80,8 +80,7 @@ namespace JaldaLix.Launcher.Tests
         [Fact]
         public async Task An_unreachable_server_is_told_in_plain_words()
         {
-            using var site = new Site();
-            using var away = new Updater(new LauncherConfig { Server = "http://127.0.0.1:1" }, site.Launcher);
+            using var away = new Updater(new LauncherConfig { Server = "http://127.0.0.1:1" }, Path.GetTempPath());
             var account = new Account(away);
             Assert.Equal(Lang.T("The server is not reachable right now."), await account.LoginAsync("Nova", "secret-one", false, None));
             Assert.False(account.LoggedIn);
