@@ -359,6 +359,7 @@ namespace JaldaLix.Launcher {
       _menuOpen = false;
       _passwordBox.Text = "";
       LayoutFields();
+      LayoutSecurity();
       _passwordBox.Focus();
     }
 
