@@ -57,7 +57,7 @@ namespace JaldaLix.Launcher.Tests
             await Update(site);
             using (var game = site.Updater.StartGame("{\"userId\":7}", "-lang de"))
                 Assert.True(game.WaitForExit(30000));
-            var launched = File.ReadAllText(Path.Combine(site.Updater.GameDirectory, "launched.txt"));
+            var launched = File.ReadAllText(Path.Combine(site.Updater.BaseDirectory, "launched.txt"));
             Assert.Contains("args: -lang de", launched);
             Assert.Contains("session: {\"userId\":7}", launched);
             Assert.Contains("\"server\": \"" + site.Config.Server + "\"", launched);
