@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -70,6 +71,30 @@ namespace JaldaLix.Launcher.Tests
             finally { Environment.SetEnvironmentVariable("BRINONO_LOGIN", null); }
             Assert.Equal(new[] { "01-home.png", "02-pilot.png", "03-pilot-rename.png", "04-rankings.png", "05-events.png",
                 "06-security.png", "07-menu.png", "08-language.png" }, Shots(dir));
+        }
+
+        [Fact]
+        public async Task Signing_out_from_security_leaves_only_the_login_fields()
+        {
+            using var site = new Site();
+            Assert.Null(await site.Account.RegisterAsync("Orin", "orin-pass", 1, true, CancellationToken.None));
+            void Call(LauncherForm form, string method, params object[] args) =>
+                typeof(LauncherForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
+            TextBox[] security = null;
+            Run(site, async form =>
+            {
+                // The remembered pilot signs in by itself, which hides the login fields.
+                do await Task.Delay(100); while (form.Controls.OfType<TextBox>().Any(b => b.Visible));
+                Call(form, "ShowPage", "security");
+                security = form.Controls.OfType<TextBox>().Where(b => b.Visible).ToArray();
+                security[0].Text = "typed";
+                Call(form, "SignOut");
+                Assert.Equal(2, form.Controls.OfType<TextBox>().Count(b => b.Visible));
+                form.Close();
+            });
+            Assert.Equal(3, security.Length);
+            Assert.All(security, box => Assert.False(box.Visible));
+            Assert.Equal("", security[0].Text);
         }
     }
 }
