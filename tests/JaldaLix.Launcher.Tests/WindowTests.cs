@@ -84,7 +84,7 @@ namespace JaldaLix.Launcher.Tests
             Run(site, async form =>
             {
                 // The remembered pilot signs in by itself, which hides the login fields.
-                do await Task.Delay(100); while (form.Controls.OfType<TextBox>().Any(b => b.Visible));
+                for (int i = 0; i < 300 && (i == 0 || form.Controls.OfType<TextBox>().Any(b => b.Visible)); i++) await Task.Delay(100);
                 Call(form, "ShowPage", "security");
                 security = form.Controls.OfType<TextBox>().Where(b => b.Visible).ToArray();
                 security[0].Text = "typed";
