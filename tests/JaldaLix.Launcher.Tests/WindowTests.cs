@@ -83,13 +83,16 @@ namespace JaldaLix.Launcher.Tests
             TextBox[] security = null;
             Run(site, async form =>
             {
-                // The remembered pilot signs in by itself, which hides the login fields.
-                for (int i = 0; i < 300 && (i == 0 || form.Controls.OfType<TextBox>().Any(b => b.Visible)); i++) await Task.Delay(100);
+                TextBox[] Showing() => form.Controls.OfType<TextBox>().Where(b => b.Visible).ToArray();
+                // The remembered pilot signs in by itself, which hides the login fields. The first
+                // wait lets OnShown lay them out before they are looked at.
+                int tries = 0;
+                do await Task.Delay(100); while (++tries < 300 && Showing().Any());
                 Call(form, "ShowPage", "security");
-                security = form.Controls.OfType<TextBox>().Where(b => b.Visible).ToArray();
+                security = Showing();
                 security[0].Text = "typed";
                 Call(form, "SignOut");
-                Assert.Equal(2, form.Controls.OfType<TextBox>().Count(b => b.Visible));
+                Assert.Equal(2, Showing().Length);
                 form.Close();
             });
             Assert.Equal(3, security.Length);
