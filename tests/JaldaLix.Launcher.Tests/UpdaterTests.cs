@@ -1,7 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -86,6 +90,19 @@ namespace JaldaLix.Launcher.Tests
             Assert.False(account.LoggedIn);
             Assert.Null(await account.EventsAsync(None));
             await Assert.ThrowsAsync<HttpRequestException>(() => away.FetchManifestAsync(None));
+
+            // A server that takes the connection and never answers runs into the client's timeout.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                using var slow = new Updater(new LauncherConfig { Server = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port }, Path.GetTempPath());
+                ((HttpClient)typeof(Updater).GetProperty("Http", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(slow)).Timeout = TimeSpan.FromSeconds(1);
+                var waiting = new Account(slow);
+                Assert.Null(await waiting.DiscordStatusAsync(None));
+                Assert.Null(await waiting.DiscordLinkUrlAsync(None));
+            }
+            finally { silent.Stop(); }
         }
 
         [Fact]

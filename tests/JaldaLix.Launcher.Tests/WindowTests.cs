@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -71,6 +72,20 @@ namespace JaldaLix.Launcher.Tests
             finally { Environment.SetEnvironmentVariable("BRINONO_LOGIN", null); }
             Assert.Equal(new[] { "01-home.png", "02-pilot.png", "03-pilot-rename.png", "04-rankings.png", "05-events.png",
                 "06-security.png", "07-menu.png", "08-language.png" }, Shots(dir));
+
+            // A paint that fails every time is logged once and never takes the window down.
+            Run(site, form =>
+            {
+                ((IDisposable)typeof(LauncherForm).GetField("_background", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Dispose();
+                using (var canvas = new Bitmap(10, 10))
+                using (var g = Graphics.FromImage(canvas))
+                    for (int i = 0; i < 2; i++)
+                        typeof(LauncherForm).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic)
+                            .Invoke(form, new object[] { new PaintEventArgs(g, new Rectangle(0, 0, 10, 10)) });
+                form.Close();
+                return Task.CompletedTask;
+            });
+            Assert.Single(File.ReadAllLines(Path.Combine(site.Updater.BaseDirectory, "launcher.log")), line => line.Contains(" paint: "));
         }
 
         [Fact]

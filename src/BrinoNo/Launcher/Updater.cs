@@ -118,19 +118,21 @@ namespace BrinoNo.Launcher
         {
             try
             {
-                var ecdsa = ECDsa.Create();
-                // Only the public point and the named curve are imported, which is enough for
-                // VerifyData.
-                ecdsa.ImportParameters(new ECParameters
+                using (var ecdsa = ECDsa.Create())
                 {
-                    Curve = ECCurve.NamedCurves.nistP256,
-                    Q = new ECPoint
+                    // Only the public point and the named curve are imported, which is enough for
+                    // VerifyData.
+                    ecdsa.ImportParameters(new ECParameters
                     {
-                        X = Convert.FromBase64String(SignPubX),
-                        Y = Convert.FromBase64String(SignPubY)
-                    }
-                });
-                return ecdsa.VerifyData(manifestBytes, sig, HashAlgorithmName.SHA256);
+                        Curve = ECCurve.NamedCurves.nistP256,
+                        Q = new ECPoint
+                        {
+                            X = Convert.FromBase64String(SignPubX),
+                            Y = Convert.FromBase64String(SignPubY)
+                        }
+                    });
+                    return ecdsa.VerifyData(manifestBytes, sig, HashAlgorithmName.SHA256);
+                }
             }
             catch (Exception)
             {

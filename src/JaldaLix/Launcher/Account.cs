@@ -159,6 +159,7 @@ public sealed class Account
             return response.IsSuccessStatusCode ? Parse<DiscordStatus>(await response.Content.ReadAsStringAsync()) : null;
         }
         catch (HttpRequestException) { return null; }
+        catch (TaskCanceledException) when (!token.IsCancellationRequested) { return null; }
     }
 
     /// <summary>The address where the player links a Discord account; null when the server refuses.</summary>
@@ -171,6 +172,7 @@ public sealed class Account
             return response.IsSuccessStatusCode ? Parse<LinkStart>(await response.Content.ReadAsStringAsync())?.Url : null;
         }
         catch (HttpRequestException) { return null; }
+        catch (TaskCanceledException) when (!token.IsCancellationRequested) { return null; }
     }
 
     /// <summary>The signed-in pilot's line on the server. Null when unreachable or signed out.</summary>

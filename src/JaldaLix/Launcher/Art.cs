@@ -105,8 +105,13 @@ public static class Art
     public static void Window(Graphics g, Rectangle r, float patternAlpha = 1f)
     {
         // the pattern only behind the body, never under the border
-        using var tile = new TextureBrush(Image("w1_139.png"), WrapMode.Tile);
-        using var _ = new ImageAttributes();
+        using var fade = new ImageAttributes();
+        fade.SetColorMatrix(new ColorMatrix { Matrix33 = patternAlpha });
+        var pattern = Image("w1_139.png");
+        using var faded = new Bitmap(pattern.Width, pattern.Height, PixelFormat.Format32bppArgb);
+        using (var to = Graphics.FromImage(faded))
+            to.DrawImage(pattern, new Rectangle(Point.Empty, pattern.Size), 0, 0, pattern.Width, pattern.Height, GraphicsUnit.Pixel, fade);
+        using var tile = new TextureBrush(faded, WrapMode.Tile);
         // The body is inset 3 pixels on each side. A 200×100 window gets the tile over 194×94 at
         // (3, 3).
         var body = new Rectangle(r.X + 3, r.Y + 3, r.Width - 6, r.Height - 6);
@@ -136,6 +141,7 @@ public static class Art
         int[] dx = { r.Left, r.Left + left, r.Right - right, r.Right };
         int[] dy = { r.Top, r.Top + top, r.Bottom - bottom, r.Bottom };
         var mode = g.InterpolationMode;
+        var offset = g.PixelOffsetMode;
         // Nearest neighbour keeps the art's hard pixel edges when the middle bands stretch. Half
         // pixel offset keeps the slices from leaving seams.
         g.InterpolationMode = InterpolationMode.NearestNeighbor;
@@ -151,6 +157,7 @@ public static class Art
                 g.DrawImage(src, target, source, GraphicsUnit.Pixel);
             }
         g.InterpolationMode = mode;
+        g.PixelOffsetMode = offset;
     }
 
     /// <summary>A button from the button sheet; frame picks its picture, two to a row.</summary>

@@ -106,9 +106,10 @@ namespace JaldaLix.Launcher
         protected override void OnPaint(PaintEventArgs e)
         {
             try { Draw(e.Graphics); }
-            catch (Exception ex) when (!_paintFailed)
+            catch (Exception ex)
             {
-                // Only the first paint failure is logged.
+                // Only the first paint failure is logged; later ones are swallowed too.
+                if (_paintFailed) return;
                 _paintFailed = true;
                 // The "s" format gives a sortable timestamp at the start of each log line.
                 try { File.AppendAllText(Path.Combine(_updater.BaseDirectory, "launcher.log"), DateTime.Now.ToString("s") + " paint: " + ex + Environment.NewLine); }

@@ -458,6 +458,7 @@ public sealed partial class LauncherForm
         // Avatar 0 means the pilot has no picture: drop the cached one and fall back to initials.
         if (p.Avatar == 0)
         {
+            _avatar?.Dispose();
             _avatar = null;
             _avatarVersion = 0;
             Invalidate();
@@ -476,6 +477,7 @@ public sealed partial class LauncherForm
                     // here.
                     Bitmap bmp = new Bitmap(loaded.Width, loaded.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                     using (Graphics g = Graphics.FromImage(bmp)) g.DrawImage(loaded, 0, 0, loaded.Width, loaded.Height);
+                    _avatar?.Dispose();
                     _avatar = bmp;
                 }
             // The version is recorded even when the server returns no bytes, so the same version
