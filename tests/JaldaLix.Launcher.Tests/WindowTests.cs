@@ -44,6 +44,10 @@ namespace JaldaLix.Launcher.Tests
             Assert.Null(error);
         }
 
+        /// <summary>Calls one of the window's own private methods.</summary>
+        private static void Call(LauncherForm form, string method, params object[] args) =>
+            typeof(LauncherForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
+
         private static string[] Shots(string dir) =>
             Directory.GetFiles(dir, "*.png").Select(Path.GetFileName).OrderBy(n => n).ToArray();
 
@@ -80,8 +84,7 @@ namespace JaldaLix.Launcher.Tests
                 using (var canvas = new Bitmap(10, 10))
                 using (var g = Graphics.FromImage(canvas))
                     for (int i = 0; i < 2; i++)
-                        typeof(LauncherForm).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic)
-                            .Invoke(form, new object[] { new PaintEventArgs(g, new Rectangle(0, 0, 10, 10)) });
+                        Call(form, "OnPaint", new PaintEventArgs(g, new Rectangle(0, 0, 10, 10)));
                 form.Close();
                 return Task.CompletedTask;
             });
@@ -93,8 +96,6 @@ namespace JaldaLix.Launcher.Tests
         {
             using var site = new Site();
             Assert.Null(await site.Account.RegisterAsync("Orin", "orin-pass", 1, true, CancellationToken.None));
-            void Call(LauncherForm form, string method, params object[] args) =>
-                typeof(LauncherForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
             TextBox[] security = null;
             Run(site, async form =>
             {
