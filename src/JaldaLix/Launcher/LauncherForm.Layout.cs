@@ -74,7 +74,7 @@ namespace JaldaLix.Launcher {
         /// Lang.T runs once, during static initialization. A later language change does not relabel
         /// these entries.
         /// </summary>
-        private static readonly (string, string)[] RankCategories = {
+        private static readonly (string Code, string Label)[] RankCategories = {
             ("points", Lang.T("RANK POINTS")), ("experience", "EXPERIENCE"), ("honor", "HONOR"),
             ("aliens", "ALIENS"), ("pilots", "PILOTS")
         };

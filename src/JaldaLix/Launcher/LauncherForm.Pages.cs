@@ -243,7 +243,7 @@ namespace JaldaLix.Launcher
         {
             if (_rankByRects != null)
                 for (int i = 0; i < _rankByRects.Count; i++)
-                    if (_rankByRects[i].Contains(p)) return "rank-by-" + RankCategories[i].Item1;
+                    if (_rankByRects[i].Contains(p)) return "rank-by-" + RankCategories[i].Code;
             if (_rankCompanyRects != null)
                 for (int i = 0; i < _rankCompanyRects.Count; i++)
                     if (_rankCompanyRects[i].Contains(p)) return "rank-company-" + i;
@@ -294,7 +294,7 @@ namespace JaldaLix.Launcher
             }
 
             PageCard(g, RankTable);
-            string valueLabel = Lang.T(RankCategories.First(c => c.Item1 == _rankBy).Item2);
+            string valueLabel = Lang.T(RankCategories.First(c => c.Code == _rankBy).Label);
             using (var muted = new SolidBrush(Muted))
             {
                 g.DrawString("#", _label, muted, RankTable.X + 20, RankTable.Y + 16);

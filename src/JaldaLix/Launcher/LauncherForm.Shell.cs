@@ -113,9 +113,9 @@ namespace JaldaLix.Launcher
                 Rectangle r = nav[i];
                 // NavRects()[i] must line up with Pages[i], and both lists must have the same
                 // length.
-                bool active = _page == Pages[i].Item1;
+                bool active = _page == Pages[i].Id;
                 // The active tab never shows the hover wash.
-                bool hovered = !active && _hover == "page-" + Pages[i].Item1;
+                bool hovered = !active && _hover == "page-" + Pages[i].Id;
                 if (active) {
                     using (var fill = new LinearGradientBrush(r, Art.Hex(0x22324D, 220), Art.Hex(0x16213A, 220), LinearGradientMode.Vertical)) {
                         Fill(g, fill, r, 8f);
@@ -131,7 +131,7 @@ namespace JaldaLix.Launcher
                     }
                 }
                 using (var text = new SolidBrush(active ? Ink : hovered ? Soft : Muted)) {
-                    g.DrawString(Lang.T(Pages[i].Item2), _button, text, r, center);
+                    g.DrawString(Lang.T(Pages[i].Title), _button, text, r, center);
                 }
             }
 
@@ -269,8 +269,8 @@ namespace JaldaLix.Launcher
                 tone = Online;
             } else {
                 var status = Status();
-                title = status.Item1;
-                detail = status.Item2.Replace("\n", "  ·  ");
+                title = status.Title;
+                detail = status.Detail.Replace("\n", "  ·  ");
                 tone = Accent;
             }
 
@@ -358,8 +358,8 @@ namespace JaldaLix.Launcher
 
             for (int i = 0; i < MenuItems.Length; i++) {
                 Rectangle r = MenuItemRect(i);
-                string id = MenuItems[i].Item1;
-                string text = MenuItems[i].Item2;
+                string id = MenuItems[i].Id;
+                string text = MenuItems[i].Title;
                 bool usable = Usable(id);
                 // Items that are not usable get neither the hover wash nor the normal text colour.
                 if (usable && _hover == id) {
@@ -447,7 +447,7 @@ namespace JaldaLix.Launcher
             if (company < 1 || company > 3) {
                 return Art.Hex(0xA9B3C4, 255);
             }
-            return Companies[company - 1].Item3;
+            return Companies[company - 1].Color;
         }
 
         private static string FullCompanyName(int company)

@@ -403,7 +403,7 @@ namespace JaldaLix.Launcher
             // if the login fails.
             if (_account.Remembered() is { } saved)
             {
-                string name = saved.Item1, password = saved.Item2;
+                string name = saved.Name, password = saved.Password;
                 _nameBox.Text = name;
                 _ = LoginAsync(() => _account.LoginAsync(name, password, true, _cts.Token));
             }
