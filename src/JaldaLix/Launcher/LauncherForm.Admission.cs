@@ -171,13 +171,13 @@ public sealed partial class LauncherForm
         // during a request is ignored.
         if (_secBusy || _secCurrent == null) return;
         string current = _secCurrent.Text;
-        string newpw = _secNew.Text;
+        string newPassword = _secNew.Text;
         _secOk = false;
         // Checks run in this order: both fields filled, the repeat matches exactly, then a minimum
         // of 8 characters for the new password.
-        if (current.Length == 0 || newpw.Length == 0) _secMessage = Lang.T("Enter your current and your new password.");
-        else if (newpw != _secRepeat.Text) _secMessage = Lang.T("The new passwords do not match.");
-        else if (newpw.Length < 8) _secMessage = Lang.T("The new password needs at least 8 characters.");
+        if (current.Length == 0 || newPassword.Length == 0) _secMessage = Lang.T("Enter your current and your new password.");
+        else if (newPassword != _secRepeat.Text) _secMessage = Lang.T("The new passwords do not match.");
+        else if (newPassword.Length < 8) _secMessage = Lang.T("The new password needs at least 8 characters.");
         else
         {
             _secBusy = true;
@@ -188,7 +188,7 @@ public sealed partial class LauncherForm
             Invalidate();
             try
             {
-                string err = await _account.ChangePasswordAsync(current, newpw, _cts.Token);
+                string err = await _account.ChangePasswordAsync(current, newPassword, _cts.Token);
                 // Success is recognised only when the translated message comes back null. Any
                 // non-null text is shown as an error.
                 _secMessage = Lang.T(err);
@@ -262,13 +262,13 @@ public sealed partial class LauncherForm
         // Linked if either the live Discord data or the profile carries a name. The live name is
         // preferred for display.
         bool linked = !string.IsNullOrEmpty(_discord?.Name) || !string.IsNullOrEmpty(_profile?.Discord);
-        string dname = !string.IsNullOrEmpty(_discord?.Name) ? _discord.Name : _profile?.Discord;
+        string discordName = !string.IsNullOrEmpty(_discord?.Name) ? _discord.Name : _profile?.Discord;
         // Dot colours: green when linked, red when the server is gated and the pilot is not
         // linked, muted otherwise.
         using (SolidBrush b = new SolidBrush(linked ? Online : Gated ? Offline : Muted))
             g.FillEllipse(b, DiscordCard.X + 22, DiscordCard.Y + 58, 10, 10);
         using (SolidBrush b = new SolidBrush(Ink))
-            g.DrawString(linked ? "Linked with " + dname : "Not linked", _h3, b, DiscordCard.X + 40, DiscordCard.Y + 52);
+            g.DrawString(linked ? "Linked with " + discordName : "Not linked", _h3, b, DiscordCard.X + 40, DiscordCard.Y + 52);
         using (SolidBrush b = new SolidBrush(Soft))
             g.DrawString(Gated ? Lang.T("This server needs a pilot linked with a member of our Discord to download and play.")
                                : Lang.T("Join our Discord for news, events and the other pilots."),
@@ -305,10 +305,10 @@ public sealed partial class LauncherForm
             if (usable)
                 using (SolidBrush glow = new SolidBrush(Color.FromArgb(hot ? 70 : 40, Gold)))
                     Fill(g, glow, Rectangle.Inflate(face, 4, 4), 12);
-            using (LinearGradientBrush face2 = new LinearGradientBrush(face,
+            using (LinearGradientBrush gradient = new LinearGradientBrush(face,
                 usable ? (hot ? Art.Hex(0xffd776) : Gold) : Art.Hex(0x3a4252), usable ? GoldDark : Art.Hex(0x262c38),
                 LinearGradientMode.Vertical))
-                Fill(g, face2, face, 9);
+                Fill(g, gradient, face, 9);
             using (SolidBrush b = new SolidBrush(usable ? Art.Hex(0x2a1a00) : Muted))
                 g.DrawString(label, _submit, b, face, center);
             // The gold style ignores the color argument.
@@ -611,7 +611,7 @@ public sealed partial class LauncherForm
     {
         PilotProfile p = _profile;
         // Each stat card is 318 wide; two per row with a 12 gap span 648.
-        const int gw = 318;
+        const int statWidth = 318;
         if (p == null)
         {
             Rectangle msg = new Rectangle(Pad, 108, 944, 80);
@@ -624,10 +624,10 @@ public sealed partial class LauncherForm
         }
         DrawPilotIdentity(g, p);
         DrawLevelCard(g, p);
-        StatCard(g, new Rectangle(RightX, 212, gw, 70), "ui9__shipInfoIcon_credits.png", N(p.Credits), Lang.T("Credits"), 0);
-        StatCard(g, new Rectangle(RightX + gw + 12, 212, gw, 70), "ui9__shipInfoIcon_uridium.png", N(p.Uridium), Lang.T("Uridium"), 0);
-        StatCard(g, new Rectangle(RightX, 294, gw, 70), "ui9__shipInfoIcon_experience.png", N(p.Experience), Lang.T("Experience"), p.Positions.Experience);
-        StatCard(g, new Rectangle(RightX + gw + 12, 294, gw, 70), "ui9__shipInfoIcon_honor.png", N(p.Honor), Lang.T("Honor"), p.Positions.Honor);
+        StatCard(g, new Rectangle(RightX, 212, statWidth, 70), "ui9__shipInfoIcon_credits.png", N(p.Credits), Lang.T("Credits"), 0);
+        StatCard(g, new Rectangle(RightX + statWidth + 12, 212, statWidth, 70), "ui9__shipInfoIcon_uridium.png", N(p.Uridium), Lang.T("Uridium"), 0);
+        StatCard(g, new Rectangle(RightX, 294, statWidth, 70), "ui9__shipInfoIcon_experience.png", N(p.Experience), Lang.T("Experience"), p.Positions.Experience);
+        StatCard(g, new Rectangle(RightX + statWidth + 12, 294, statWidth, 70), "ui9__shipInfoIcon_honor.png", N(p.Honor), Lang.T("Honor"), p.Positions.Honor);
         DrawCombatCard(g, p, new Rectangle(RightX, 376, 412, 160));
         DrawRankingCard(g, p, new Rectangle(748, 376, 224, 160));
     }

@@ -385,24 +385,24 @@ namespace JaldaLix.Launcher
                     // pad. A featured card with a 30 px title and 60 px body is 22 + 16 + 30 + 6 +
                     // 60 + 22 = 156.
                     var height = (featured ? 22 : 16) + 16 + titleSize.Height + 6 + bodySize.Height + (featured ? 22 : 14);
-                    var card2 = new RectangleF(NewsArea.X, y, NewsArea.Width, height);
+                    var itemRect = new RectangleF(NewsArea.X, y, NewsArea.Width, height);
                     if (featured)
                     {
-                        using (var fill = new LinearGradientBrush(card2, Color.FromArgb(215, 20, 30, 50), Color.FromArgb(190, 10, 15, 26), LinearGradientMode.Vertical))
-                            Fill(g, fill, card2, 10);
+                        using (var fill = new LinearGradientBrush(itemRect, Color.FromArgb(215, 20, 30, 50), Color.FromArgb(190, 10, 15, 26), LinearGradientMode.Vertical))
+                            Fill(g, fill, itemRect, 10);
                     }
-                    else Fill(g, card, card2, 10);
+                    else Fill(g, card, itemRect, 10);
                     using (var line = new Pen(featured ? Color.FromArgb(120, Accent) : CardBorder))
-                        Stroke(g, line, card2, 10);
+                        Stroke(g, line, itemRect, 10);
 
-                    var tx = card2.X + 24;
-                    var ty = card2.Y + (featured ? 20 : 14);
+                    var tx = itemRect.X + 24;
+                    var ty = itemRect.Y + (featured ? 20 : 14);
                     if (featured)
                     {
                         var badge = new RectangleF(tx, ty - 1, 38, 17);
                         using (var fill = new SolidBrush(Accent)) Fill(g, fill, badge, 4);
-                        using (var ink2 = new SolidBrush(Art.Hex(0x06121E)))
-                            g.DrawString(Lang.T("NEW"), _label, ink2, badge, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                        using (var badgeInk = new SolidBrush(Art.Hex(0x06121E)))
+                            g.DrawString(Lang.T("NEW"), _label, badgeInk, badge, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
                         g.DrawString(Date(item.Date), _label, muted, tx + 46, ty);
                     }
                     else g.DrawString(Date(item.Date), _label, muted, tx, ty);

@@ -24,7 +24,7 @@ namespace JaldaLix.Launcher {
         using (var fill = new SolidBrush(Card)) Fill(g, fill, r, 12);
         Fill(g, wash, new Rectangle(r.X, r.Y, r.Width, 170), 12);
       }
-      using (var p2 = new Pen(Color.FromArgb(90, theme))) Stroke(g, p2, r, 12);
+      using (var edge = new Pen(Color.FromArgb(90, theme))) Stroke(g, edge, r, 12);
 
       Rectangle av = AvatarTile;
       DrawAvatar(g, av, p, 14);
@@ -55,7 +55,7 @@ namespace JaldaLix.Launcher {
       var centred = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
       if (_renaming) {
         using (var fill = new SolidBrush(FieldColor)) Fill(g, fill, RenameField, 7);
-        using (var p2 = new Pen(Accent, 1.5f)) Stroke(g, p2, RenameField, 7);
+        using (var edge = new Pen(Accent, 1.5f)) Stroke(g, edge, RenameField, 7);
         PageButton(g, RenameSave, _renameBusy ? Lang.T("SAVING ...") : Lang.T("SAVE"), "pilot-rename-save", Accent, !_renameBusy, false);
         PageButton(g, RenameCancel, Lang.T("CANCEL"), "pilot-rename-cancel", Muted, !_renameBusy, false);
         string state = _pilotNote ?? (string.IsNullOrEmpty(p.RenameAfter)
@@ -104,7 +104,7 @@ namespace JaldaLix.Launcher {
           float w = g.MeasureString(text, _label).Width + 20;
           var badge = new RectangleF(x, badgesY, w, 22);
           using (var fill = new SolidBrush(Color.FromArgb(45, color))) Fill(g, fill, badge, 11);
-          using (var p2 = new Pen(Color.FromArgb(140, color))) Stroke(g, p2, badge, 11);
+          using (var edge = new Pen(Color.FromArgb(140, color))) Stroke(g, edge, badge, 11);
           using (var b = new SolidBrush(color))
             g.DrawString(text, _label, b, badge, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
           x += w + 6;
@@ -116,12 +116,12 @@ namespace JaldaLix.Launcher {
       InfoCell(g, Lang.T("DISCORD"), string.IsNullOrEmpty(p.Discord) ? Lang.T("not linked") : p.Discord, r.X + 20, 442);
       InfoCell(g, Lang.T("SHIP"), p.Ship, r.X + 150, 442);
 
-      bool out_ = _hover == "pilot-signout";
+      bool signOutHot = _hover == "pilot-signout";
       Color danger = Art.Hex(0xFF6A5A, 255);
       // Pad is used here as the alpha of the resting fill.
-      using (var fill = new SolidBrush(out_ ? Color.FromArgb(70, danger) : Color.FromArgb(Pad, danger))) Fill(g, fill, PilotSignOut, 8);
-      using (var stroke = new Pen(Color.FromArgb(out_ ? 220 : 130, danger))) Stroke(g, stroke, PilotSignOut, 8);
-      using (var ink = new SolidBrush(out_ ? Ink : Art.Hex(0xFF8A7A, 255)))
+      using (var fill = new SolidBrush(signOutHot ? Color.FromArgb(70, danger) : Color.FromArgb(Pad, danger))) Fill(g, fill, PilotSignOut, 8);
+      using (var stroke = new Pen(Color.FromArgb(signOutHot ? 220 : 130, danger))) Stroke(g, stroke, PilotSignOut, 8);
+      using (var ink = new SolidBrush(signOutHot ? Ink : Art.Hex(0xFF8A7A, 255)))
         g.DrawString(Lang.T("SIGN OUT"), _button, ink, PilotSignOut,
           new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
     }
@@ -187,13 +187,10 @@ namespace JaldaLix.Launcher {
       if (position > 0) Place(g, position, r.Right - 16, r.Y + 14);
     }
 
-    /// <summary>
-    /// RightX here is the parameter, the chip's right edge, not the form member of the same name.
-    /// </summary>
-    void Place(Graphics g, int position, float RightX, float y) {
+    void Place(Graphics g, int position, float right, float y) {
       string text = "#" + position.ToString("N0", CultureInfo.InvariantCulture);
       SizeF size = g.MeasureString(text, _label);
-      var chip = new RectangleF(RightX - size.Width - 14, y, size.Width + 14, 20);
+      var chip = new RectangleF(right - size.Width - 14, y, size.Width + 14, 20);
       using (var fill = new SolidBrush(Color.FromArgb(40, Accent))) Fill(g, fill, chip, 10);
       using (var ink = new SolidBrush(Accent))
         g.DrawString(text, _label, ink, chip, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
@@ -228,7 +225,7 @@ namespace JaldaLix.Launcher {
 
     void DrawRankingCard(Graphics g, PilotProfile p, Rectangle r) {
       using (var fill = new LinearGradientBrush(r, Color.FromArgb(215, 30, 26, 14), Color.FromArgb(215, 10, 14, 24), LinearGradientMode.Vertical)) Fill(g, fill, r, 12);
-      using (var p2 = new Pen(Color.FromArgb(110, Gold))) Stroke(g, p2, r, 12);
+      using (var edge = new Pen(Color.FromArgb(110, Gold))) Stroke(g, edge, r, 12);
       SectionTitle(g, Lang.T("RANKING"), r.X + 20, r.Y + 16);
       using (var b = new SolidBrush(Gold))
         g.DrawString("#" + p.Positions.Points.ToString("N0", CultureInfo.InvariantCulture), _play, b, r.X + 16, r.Y + 42);

@@ -163,7 +163,7 @@ namespace JaldaLix.Launcher
         public async Task UpdateGameAsync(Manifest manifest, Action<Progress> report, CancellationToken token)
         {
             Directory.CreateDirectory(GameDirectory);
-            using var lk = Lock();
+            using var updateLock = Lock();
 
             var statePath = Path.Combine(GameDirectory, ".files.json");
             // A missing or unreadable state file means every present file gets hashed.
