@@ -123,8 +123,8 @@ namespace JaldaLix.Launcher
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.DrawImageUnscaled(_background, 0, 0);
-            // DrawRectangle covers width + 1 pixels, so 999 × 619 outlines a 1000 × 620 area.
-            using (var border = new Pen(Color.FromArgb(60, Accent))) g.DrawRectangle(border, 0, 0, 999, 619);
+            // DrawRectangle covers width + 1 pixels, so W - 1 × H - 1 outlines the whole window.
+            using (var border = new Pen(Color.FromArgb(60, Accent))) g.DrawRectangle(border, 0, 0, W - 1, H - 1);
             // Once logged in, the shell replaces the header, news, account card and footer
             // entirely.
             if (_account.LoggedIn) { DrawShell(g); return; }

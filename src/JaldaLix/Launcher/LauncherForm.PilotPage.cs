@@ -43,7 +43,7 @@ namespace JaldaLix.Launcher {
 
         // The remove button is offered only when an avatar is set and no upload is running.
         if (p.Avatar != 0 && !_avatarBusy) {
-          using (var remove = new SolidBrush(_hover == "pilot-avatar-remove" ? Art.Hex(0xE0533F, 255) : Color.FromArgb(200, 6, 9, 16))) g.FillEllipse(remove, AvatarRemove);
+          using (var remove = new SolidBrush(_hover == "pilot-avatar-remove" ? Art.Hex(0xE0533F) : Color.FromArgb(200, 6, 9, 16))) g.FillEllipse(remove, AvatarRemove);
           using (var ink = new Pen(Ink, 1.6f)) {
             float cx = AvatarRemove.X + 10, cy = AvatarRemove.Y + 10;
             g.DrawLine(ink, cx - 4, cy - 4, cx + 4, cy + 4);
@@ -117,11 +117,10 @@ namespace JaldaLix.Launcher {
       InfoCell(g, Lang.T("SHIP"), p.Ship, r.X + 150, 442);
 
       bool signOutHot = _hover == "pilot-signout";
-      Color danger = Art.Hex(0xFF6A5A, 255);
-      // Pad is used here as the alpha of the resting fill.
-      using (var fill = new SolidBrush(signOutHot ? Color.FromArgb(70, danger) : Color.FromArgb(Pad, danger))) Fill(g, fill, PilotSignOut, 8);
+      Color danger = Art.Hex(0xFF6A5A);
+      using (var fill = new SolidBrush(signOutHot ? Color.FromArgb(70, danger) : Color.FromArgb(28, danger))) Fill(g, fill, PilotSignOut, 8);
       using (var stroke = new Pen(Color.FromArgb(signOutHot ? 220 : 130, danger))) Stroke(g, stroke, PilotSignOut, 8);
-      using (var ink = new SolidBrush(signOutHot ? Ink : Art.Hex(0xFF8A7A, 255)))
+      using (var ink = new SolidBrush(signOutHot ? Ink : Art.Hex(0xFF8A7A)))
         g.DrawString(Lang.T("SIGN OUT"), _button, ink, PilotSignOut,
           new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
     }
@@ -179,7 +178,7 @@ namespace JaldaLix.Launcher {
 
     void StatCard(Graphics g, Rectangle r, string icon, string value, string label, int position) {
       PageCard(g, r);
-      using (var chip = new SolidBrush(Color.FromArgb(Pad, 255, 255, 255))) g.FillEllipse(chip, r.X + 14, r.Y + 11, 48, 48);
+      using (var chip = new SolidBrush(Color.FromArgb(28, 255, 255, 255))) g.FillEllipse(chip, r.X + 14, r.Y + 11, 48, 48);
       DrawIcon(g, Art.Image(icon), r.X + 22, r.Y + 19, 32);
       using (var b = new SolidBrush(Ink)) g.DrawString(value, _title, b, r.X + 74, r.Y + 10);
       using (var b = new SolidBrush(Muted)) g.DrawString(label, _small, b, r.X + 76, r.Y + 42);
@@ -402,7 +401,7 @@ namespace JaldaLix.Launcher {
         _navRects = new List<Rectangle>();
         int x = NavX;
         foreach (int w in widths) {
-          _navRects.Add(new Rectangle(x, 30, w + padding, NavH));
+          _navRects.Add(new Rectangle(x, NavY, w + padding, NavH));
           x += w + padding + 2;
         }
       }
@@ -414,10 +413,10 @@ namespace JaldaLix.Launcher {
       string name = _profile?.Name ?? _account.Name ?? "";
       // The name part is capped at 110 px. A 150 px name gives a chip 46 + 110 = 156 wide.
       float w = avatarSize + Math.Min(max, TextRenderer.MeasureText(name, _value).Width);
-      return new Rectangle((int)(MinRect.X - 16 - w), 30, (int)w, NavH);
+      return new Rectangle((int)(MinRect.X - 16 - w), NavY, (int)w, NavH);
     }
 
-    Rectangle BellRect() => new Rectangle(ChipRect().X - 10 - NavH, 30, NavH, NavH);
+    Rectangle BellRect() => new Rectangle(ChipRect().X - 10 - NavH, NavY, NavH, NavH);
 
     static Rectangle MenuItemRect(int i) => new Rectangle(MenuRect.X + 6, MenuRect.Y + 6 + i * 40, MenuRect.Width - 12, 38);
 

@@ -156,7 +156,7 @@ namespace JaldaLix.Launcher
                 using (var fill = new SolidBrush(Accent)) {
                     Fill(g, fill, badge, 9f);
                 }
-                using (var text = new SolidBrush(Art.Hex(0x06121E, 255))) {
+                using (var text = new SolidBrush(Art.Hex(0x06121E))) {
                     g.DrawString(count, _label, text, badge, center);
                 }
             }
@@ -197,7 +197,7 @@ namespace JaldaLix.Launcher
 
         private static void DrawBell(Graphics g, float cx, float cy)
         {
-            using (var pen = new Pen(Art.Hex(0xE8ECF2, 255), 1.6f) { LineJoin = LineJoin.Round }) {
+            using (var pen = new Pen(Ink, 1.6f) { LineJoin = LineJoin.Round }) {
                 using (var path = new GraphicsPath()) {
                     path.AddLine(cx - 7f, cy + 5f, cx - 6f, cy - 1f);
                     path.AddBezier(cx - 6f, cy - 1f, cx - 6f, cy - 9f, cx + 6f, cy - 9f, cx + 6f, cy - 1f);
@@ -317,7 +317,7 @@ namespace JaldaLix.Launcher
                     Fill(g, fill, track, 2.5f);
                 }
                 if (fraction > 0f) {
-                    using (var fill = new LinearGradientBrush(track, Accent, Art.Hex(0x7FD4FF, 255), LinearGradientMode.Horizontal)) {
+                    using (var fill = new LinearGradientBrush(track, Accent, Art.Hex(0x7FD4FF), LinearGradientMode.Horizontal)) {
                         // A minimum width of 5, the track's height, keeps a tiny fraction visible
                         // as a round nub.
                         Fill(g, fill, new RectangleF(track.X, track.Y, Math.Max(5f, track.Width * fraction), track.Height), 2.5f);
@@ -367,7 +367,7 @@ namespace JaldaLix.Launcher
                         Fill(g, wash, r, 7f);
                     }
                 }
-                using (var ink = new SolidBrush(!usable ? Muted : id == "menu-signout" ? Art.Hex(0xFF8A7A, 255) : Ink)) {
+                using (var ink = new SolidBrush(!usable ? Muted : id == "menu-signout" ? Art.Hex(0xFF8A7A) : Ink)) {
                     g.DrawString(Lang.T(text), _button, ink, new RectangleF(r.X + 14, r.Y, r.Width - 14, r.Height), new StringFormat { LineAlignment = StringAlignment.Center });
                 }
             }
@@ -445,7 +445,7 @@ namespace JaldaLix.Launcher
         {
             // Company ids 1–3 map to table slots 0–2. Any other id gets a neutral grey.
             if (company < 1 || company > 3) {
-                return Art.Hex(0xA9B3C4, 255);
+                return Muted;
             }
             return Companies[company - 1].Color;
         }
@@ -482,7 +482,7 @@ namespace JaldaLix.Launcher
                 Fill(g, track, r, r.Height / 2f);
             }
             if (fraction > 0f) {
-                using (var fill = new LinearGradientBrush(r, Accent, Art.Hex(0x7FD4FF, 255), LinearGradientMode.Horizontal)) {
+                using (var fill = new LinearGradientBrush(r, Accent, Art.Hex(0x7FD4FF), LinearGradientMode.Horizontal)) {
                     // The fill is at least as wide as the bar is tall, so the rounded ends still
                     // form a circle at small fractions.
                     Fill(g, fill, new RectangleF(r.X, r.Y, Math.Max(r.Height, r.Width * fraction), r.Height), r.Height / 2f);

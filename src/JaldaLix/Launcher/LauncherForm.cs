@@ -657,8 +657,8 @@ namespace JaldaLix.Launcher
             Rectangle button = hot && _pressed == "discord"
                 ? new Rectangle(DiscordRect.X + 1, DiscordRect.Y + 2, DiscordRect.Width - 2, DiscordRect.Height - 2)
                 : DiscordRect;
-            Color top = _discordWaiting ? Art.Hex(0x3A4252, 255) : hot ? Art.Hex(0x7983F5, 255) : Blurple;
-            Color bottom = _discordWaiting ? Art.Hex(0x262C38, 255) : Art.Hex(0x4752C4, 255);
+            Color top = _discordWaiting ? Art.Hex(0x3A4252) : hot ? Art.Hex(0x7983F5) : Blurple;
+            Color bottom = _discordWaiting ? Art.Hex(0x262C38) : Art.Hex(0x4752C4);
             using (var fill = new LinearGradientBrush(button, top, bottom, LinearGradientMode.Vertical))
                 Fill(g, fill, button, 9f);
             using (var shine = new Pen(Color.FromArgb(90, 255, 255, 255)))
