@@ -55,8 +55,8 @@ public sealed class Account
                 DataProtectionScope.CurrentUser);
             return (saved.Name, Encoding.UTF8.GetString(bytes));
         }
-        catch (Exception e) when (e is CryptographicException or FormatException or System.IO.IOException
-            or System.Runtime.Serialization.SerializationException) { return null; }
+        catch (Exception e) when (e is CryptographicException or FormatException or IOException
+            or SerializationException) { return null; }
     }
 
     /// <summary>Log in. Null on success; otherwise the reason in plain words.</summary>
@@ -126,7 +126,7 @@ public sealed class Account
             // If saving fails, the password is simply not remembered and the login still succeeds.
             Json.WriteFile(_file, new Saved { Name = name, Password = Convert.ToBase64String(bytes) });
         }
-        catch (Exception e) when (e is CryptographicException or System.IO.IOException or UnauthorizedAccessException) { }
+        catch (Exception e) when (e is CryptographicException or IOException or UnauthorizedAccessException) { }
     }
 
     private void Forget()
@@ -135,7 +135,7 @@ public sealed class Account
         {
             if (File.Exists(_file)) File.Delete(_file);
         }
-        catch (System.IO.IOException) { }
+        catch (IOException) { }
         catch (UnauthorizedAccessException) { }
     }
 
@@ -313,7 +313,7 @@ public sealed class Account
     /// </summary>
     private static T? Parse<T>(string json) where T : class
     {
-        try { using var stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(json)); return Json.Read<T>(stream); }
+        try { using var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)); return Json.Read<T>(stream); }
         catch (SerializationException) { return null; }
     }
 

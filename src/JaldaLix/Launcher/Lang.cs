@@ -71,7 +71,7 @@ public static class Lang
             // Only a saved code still on offer is used.
             if (!string.IsNullOrEmpty(saved) && All.Any(l => l.Code == saved)) return saved!;
         }
-        catch (Exception e) when (e is System.IO.IOException or SerializationException or UnauthorizedAccessException) { }
+        catch (Exception e) when (e is IOException or SerializationException or UnauthorizedAccessException) { }
         // the first start offers the tongue Windows itself is set to
         var windows = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
         // For example, Windows in German gives "de", and a tongue not on offer gives "en".
@@ -83,7 +83,7 @@ public static class Lang
         // This rewrites the whole settings.json with the language alone. A failed write just
         // leaves the choice unsaved.
         try { Json.WriteFile(Path.Combine(directory, "settings.json"), new Settings { Language = code }); }
-        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
     [DataContract]

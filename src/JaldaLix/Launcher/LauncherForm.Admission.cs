@@ -118,7 +118,7 @@ public sealed partial class LauncherForm
             BorderStyle = BorderStyle.None,
             BackColor = FieldColor,
             ForeColor = Ink,
-            Font = Ui(16, FontStyle.Regular),
+            Font = Ui(16),
             TabIndex = tabIndex,
             UseSystemPasswordChar = true,
             MaxLength = 128,
@@ -386,7 +386,7 @@ public sealed partial class LauncherForm
                 BorderStyle = BorderStyle.None,
                 BackColor = FieldColor,
                 ForeColor = Ink,
-                Font = Ui(17, FontStyle.Regular),
+                Font = Ui(17),
                 MaxLength = 20,
                 TabIndex = 21
             };

@@ -174,7 +174,7 @@ namespace JaldaLix.Launcher
             if (_profile != null && _avatar != null && _profile.Avatar != 0L) {
                 DrawAvatar(g, new RectangleF(chip.X + 6, chip.Y + 5, 26f, 26f), _profile, 13f);
             } else if (_profile != null) {
-                DrawIcon(g, Art.Image("icons__rank" + _profile.Rank.ToString() + ".png"), chip.X + 12, chip.Y + 6, 24f);
+                DrawIcon(g, Art.Image("icons__rank" + _profile.Rank + ".png"), chip.X + 12, chip.Y + 6, 24f);
             } else {
                 using (var dot = new SolidBrush(Accent)) {
                     g.FillEllipse(dot, chip.X + 18, chip.Y + 14, 8, 8);
@@ -406,7 +406,7 @@ namespace JaldaLix.Launcher
             using (var text = new SolidBrush(companyColor)) {
                 g.DrawString(FullCompanyName(pilot.Company), _small, text, new RectangleF(x, avatar.Y + 26, width, 18f), clip);
             }
-            DrawIcon(g, Art.Image("icons__rank" + pilot.Rank.ToString() + ".png"), x, avatar.Y + 50, 16f);
+            DrawIcon(g, Art.Image("icons__rank" + pilot.Rank + ".png"), x, avatar.Y + 50, 16f);
             using (var text = new SolidBrush(Soft)) {
                 g.DrawString(pilot.RankName, _small, text, new RectangleF(x + 22f, avatar.Y + 48, width - 22f, 18f), clip);
             }
