@@ -16,7 +16,7 @@ namespace BrinoNo.Launcher
 
         public bool ModernLasers;
 
-        private static string File_ => Path.Combine(Config.Dir, "mods.json");
+        private static string SettingsPath => Path.Combine(Config.Dir, "mods.json");
 
         public static Mods Load()
         {
@@ -25,7 +25,7 @@ namespace BrinoNo.Launcher
             {
                 // Only a boolean true turns the switch on; a missing key or a non-boolean value
                 // leaves it off.
-                if (File.Exists(File_) && Json.DeserializeObject(File.ReadAllText(File_)) is Dictionary<string, object> d)
+                if (File.Exists(SettingsPath) && Json.DeserializeObject(File.ReadAllText(SettingsPath)) is Dictionary<string, object> d)
                     m.ModernLasers = d.Bool("modernLasers");
             }
             catch (Exception) { }
@@ -35,7 +35,7 @@ namespace BrinoNo.Launcher
         public void Save()
         {
             // The whole file is rewritten, so any other keys in mods.json are dropped.
-            try { File.WriteAllText(File_, Json.Serialize(new Dictionary<string, object> { ["modernLasers"] = ModernLasers })); }
+            try { File.WriteAllText(SettingsPath, Json.Serialize(new Dictionary<string, object> { ["modernLasers"] = ModernLasers })); }
             catch (Exception) { }
         }
 
