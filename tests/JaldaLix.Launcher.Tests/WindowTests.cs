@@ -60,7 +60,8 @@ namespace JaldaLix.Launcher.Tests
             Assert.Equal(new[] { "01-login.png", "02-register-mismatch.png", "03-register-filled.png", "04-registered.png",
                 "05-login-filled.png", "06-logged-in.png" }, Shots(dir));
             var launched = Path.Combine(site.Updater.BaseDirectory, "launched.txt");
-            for (int i = 0; i < 300 && !File.Exists(launched); i++) Thread.Sleep(100);
+            // The file can show before the game has written it, so the wait is for its last line.
+            for (int i = 0; i < 300 && !(File.Exists(launched) && File.ReadAllText(launched).Contains("server:")); i++) Thread.Sleep(100);
             Assert.Contains("-screenshot", File.ReadAllText(launched));
             Assert.Contains("\"sessionToken\"", File.ReadAllText(launched));
         }
